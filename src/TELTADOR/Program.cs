@@ -15,6 +15,53 @@ using System.Text.Json;
 
 namespace TELTADOR;
 
+/// <summary>
+/// Starts the window app, its PNG preview (--preview) or the payment self-test
+/// (--payment-self-test), which runs without WinUI.
+/// </summary>
+internal static class Program
+{
+    internal static bool Preview;
+    internal static string[] Args=[];
+
+    [STAThread]
+    static int Main(string[] args)
+    {
+        Args=args;
+        if(args.Contains("--payment-self-test"))
+        {
+            try{PaymentSelfTest.Run(args).GetAwaiter().GetResult();return 0;}
+            catch(Exception exception){Fail(exception);return 1;}
+        }
+        Preview=args.Contains("--preview");
+        WinRT.ComWrappersSupport.InitializeComWrappers();
+        Microsoft.UI.Xaml.Application.Start(_=>
+        {
+            SynchronizationContext.SetSynchronizationContext(new Microsoft.UI.Dispatching.DispatcherQueueSynchronizationContext(Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread()));
+            App.XamlGeneratedCreateApplicationInstance();
+        });
+        return Environment.ExitCode;
+    }
+
+    /// <summary>
+    /// The value after flag, or null when the flag is absent or last.
+    /// </summary>
+    internal static string? Option(string[] args,string flag)
+    {
+        var index=Array.IndexOf(args,flag);
+        return index>=0&&index+1<args.Length?args[index+1]:null;
+    }
+
+    /// <summary>
+    /// Reports a failure on standard error and makes the process end with a non-zero exit code.
+    /// </summary>
+    internal static void Fail(Exception exception)
+    {
+        Console.Error.WriteLine(exception.Message);
+        Environment.ExitCode=1;
+    }
+}
+
 internal static class PaymentSelfTest
 {
     internal static async Task Run(string[] args)

@@ -26,10 +26,10 @@ namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
     {
         internal static void AccessWindowsAppSDK()
         {
-            System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY", AppContext.BaseDirectory);
+            global::System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY", AppContext.BaseDirectory);
             // The process ID is formatted with the invariant culture so it is plain digits in any
             // locale; both variables are set before the load call that follows.
-            System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY_PID", Environment.ProcessId.ToString(CultureInfo.InvariantCulture));
+            global::System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY_PID", Environment.ProcessId.ToString(CultureInfo.InvariantCulture));
             NativeMethods.WindowsAppRuntime_EnsureIsLoaded();
         }
     }

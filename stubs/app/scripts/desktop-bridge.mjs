@@ -280,15 +280,16 @@ const server = http.createServer((req, res) => {
 function shutdown() { mining = false; saveSettings(); writeJson(file('chain.json'), chain); server.close(); process.exit(0); }
 
 const input = readline.createInterface({ input: process.stdin });
+// The new state goes out before the result, so a caller that awaits the result sees its effect.
 input.on('line', (line) => {
-  let id;
+  let id, result;
   try {
     const request = JSON.parse(line); id = request.id;
     const handler = Object.hasOwn(commands, request.command) && commands[request.command];
     if (!handler) throw new Error(`Unknown command ${request.command}`);
-    send({ event: 'result', id, ok: true, data: handler(request) });
-  } catch (error) { send({ event: 'result', id, ok: false, error: error.message }); }
-  pushState();
+    result = { event: 'result', id, ok: true, data: handler(request) };
+  } catch (error) { result = { event: 'result', id, ok: false, error: error.message }; }
+  pushState(); send(result);
 });
 input.on('close', shutdown);
 

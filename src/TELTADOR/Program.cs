@@ -66,9 +66,9 @@ internal static class PaymentSelfTest
 {
     internal static async Task Run(string[] args)
     {
-        var directory=Program.Option(args,"--data-dir")??throw new Exception("A disposable --data-dir is required");
+        var directory=Path.GetFullPath(Program.Option(args,"--data-dir")??throw new Exception("A disposable --data-dir is required"));
         var reportPath=Program.Option(args,"--report")??throw new Exception("--report is required");
-        var profile=Program.Option(args,"--profile");
+        var profile=Program.Option(args,"--profile") is {} file?Path.GetFullPath(file):null;
         Directory.CreateDirectory(directory);
         // With --wallet-test-input the password is one line from stdin, and end of input throws;
         // otherwise it is a random 32-hex-digit GUID plus a fixed suffix.

@@ -25,9 +25,9 @@ public class PaymentSelfTestTests
         public AppFactAttribute() { if (App == null) Skip = "TELTADOR.dll is not built (its XAML compiles on Windows only)"; }
     }
 
-    static (int Code, string Errors) Run(params string[] args)
+    static (int Code, string Errors) Run(string directory, params string[] args)
     {
-        var info = new ProcessStartInfo("dotnet") { RedirectStandardError = true, RedirectStandardOutput = true };
+        var info = new ProcessStartInfo("dotnet") { RedirectStandardError = true, RedirectStandardOutput = true, WorkingDirectory = directory };
         info.ArgumentList.Add(App!);
         foreach (var arg in args) info.ArgumentList.Add(arg);
         using var process = Process.Start(info)!;
@@ -39,8 +39,9 @@ public class PaymentSelfTestTests
     [AppFact]
     public void SelfTestPassesEveryCheck()
     {
+        // Paths relative to the working directory, as a user types them.
         string directory = Directory.CreateTempSubdirectory("teltador-self-test-").FullName, report = Path.Combine(directory, "report.json");
-        var (code, errors) = Run("--payment-self-test", "--data-dir", directory, "--report", report);
+        var (code, errors) = Run(directory, "--payment-self-test", "--data-dir", "data", "--report", "report.json");
         Assert.True(code == 0, errors);
         using var result = JsonDocument.Parse(File.ReadAllText(report));
         Assert.True(result.RootElement.GetProperty("passed").GetBoolean());
@@ -50,7 +51,7 @@ public class PaymentSelfTestTests
     [AppFact]
     public void SelfTestWithoutDataDirectoryFails()
     {
-        var (code, errors) = Run("--payment-self-test", "--report", Path.GetTempFileName());
+        var (code, errors) = Run(Path.GetTempPath(), "--payment-self-test", "--report", Path.GetTempFileName());
         Assert.NotEqual(0, code);
         Assert.Contains("A disposable --data-dir is required", errors);
     }

@@ -134,7 +134,7 @@ internal sealed class PaymentWindow : ContentDialog
         // Details of a payment saved earlier skip the form and open
         // with the same data a fresh submission shows.
         showingResult = viewResult
-            || (bridge is null && state.TryGetProperty("payment", out var saved)
+            || (bridge is null && state.ValueKind == JsonValueKind.Object && state.TryGetProperty("payment", out var saved)
                 && TextOf(saved, "status") is not ("" or "none"));
         // No button is marked as the default one.
         DefaultButton = ContentDialogButton.None;
@@ -308,9 +308,9 @@ internal sealed class PaymentWindow : ContentDialog
     private static Visibility Visible(bool show) => show ? Visibility.Visible : Visibility.Collapsed;
 
     /// <summary>
-    /// Default when the snapshot has no payment, so every TextOf on it yields "".
+    /// Default when there is no snapshot yet or it has no payment, so every TextOf on it yields "".
     /// </summary>
-    private JsonElement Payment => state.TryGetProperty("payment", out var value) ? value : default;
+    private JsonElement Payment => state.ValueKind == JsonValueKind.Object && state.TryGetProperty("payment", out var value) ? value : default;
     private string PaymentId => TextOf(Payment, "id");
     private bool Reviewing => review.ValueKind == JsonValueKind.Object;
 
@@ -535,7 +535,7 @@ internal sealed class PaymentWindow : ContentDialog
         string verdict = TextOf(payment, "status");
         // Connected and locked accept only a literal JSON true; a missing wallet path also counts
         // as locked.
-        bool connected = state.TryGetProperty("connected", out var linkValue)
+        bool connected = state.ValueKind == JsonValueKind.Object && state.TryGetProperty("connected", out var linkValue)
             && linkValue.ValueKind == JsonValueKind.True;
         bool locked = TextOf(state, "walletPath").Length == 0
             || (state.TryGetProperty("walletLocked", out var lockValue)

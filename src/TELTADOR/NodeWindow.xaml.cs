@@ -600,7 +600,7 @@ public sealed partial class NodeWindow : Window
         addressBook.ItemTemplate=(DataTemplate)Root.Resources["AddressItem"];
         addressBook.ItemsSource=addressLabels;
 
-        pay.Style = access.Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["AccentButtonStyle"];
+        pay.Style = access.Style = (Style)Application.Current.Resources["AccentButtonStyle"];
         pay.MinWidth=144;
         access.Padding=new(18,9,18,10);pay.Padding=new(18,9,18,10);
         var start=new StackPanel{Orientation=Orientation.Horizontal,Spacing=10};

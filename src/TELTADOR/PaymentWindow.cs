@@ -138,7 +138,7 @@ internal sealed class PaymentWindow : ContentDialog
                 && TextOf(saved, "status") is not ("" or "none"));
         // No button is marked as the default one.
         DefaultButton = ContentDialogButton.None;
-        if (Application.Current.Resources["AccentButtonStyle"] is Microsoft.UI.Xaml.Style accentStyle)
+        if (Application.Current.Resources["AccentButtonStyle"] is Style accentStyle)
         {
             PrimaryButtonStyle = accentStyle;
         }

@@ -139,10 +139,8 @@ namespace WinRT.TELTADORVtableClasses
             return [
                 new ComInterfaceEntry
                 {
-                    // This names the ABI namespace without the global prefix, but it resolves to
-                    // the same IApplicationOverrides entry.
-                    IID = ABI.Microsoft.UI.Xaml.IApplicationOverridesMethods.IID,
-                    Vtable = ABI.Microsoft.UI.Xaml.IApplicationOverridesMethods.AbiToProjectionVftablePtr
+                    IID = global::ABI.Microsoft.UI.Xaml.IApplicationOverridesMethods.IID,
+                    Vtable = global::ABI.Microsoft.UI.Xaml.IApplicationOverridesMethods.AbiToProjectionVftablePtr
                 }
                 ,
                 new ComInterfaceEntry

@@ -523,10 +523,10 @@ public sealed partial class NodeWindow : Window
     void OnAddressItemChanged(FrameworkElement element,DataContextChangedEventArgs args)
     {
         if(element is not TextBlock text || args.NewValue is not string value)return;
-        int attached = value.LastIndexOf(" · ",StringComparison.Ordinal);
-        if(attached < 0 || !value.EndsWith(" test-TELTADOR",StringComparison.Ordinal))return;
-        attached += " · ".Length;
-        BalanceText.Set(text,value[attached..^" test-TELTADOR".Length],value[..attached]," test-TELTADOR");
+        int amountStart = value.LastIndexOf(" · ",StringComparison.Ordinal);
+        if(amountStart < 0 || !value.EndsWith(" test-TELTADOR",StringComparison.Ordinal))return;
+        amountStart += " · ".Length;
+        BalanceText.Set(text,value[amountStart..^" test-TELTADOR".Length],value[..amountStart]," test-TELTADOR");
     }
     static Button WalletButton(string id,string label,string? glyph=null)
     {

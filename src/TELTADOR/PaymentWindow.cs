@@ -578,10 +578,10 @@ internal sealed class PaymentWindow : ContentDialog
         summary.Visibility = Visible(Reviewing || (showingResult && PaymentId.Length > 0));
         if (summary.Visibility == Visibility.Visible)
         {
-            string wrote = TextOf(shown, "recipient");
-            if (destination.Text != wrote)
+            string shownRecipient = TextOf(shown, "recipient");
+            if (destination.Text != shownRecipient)
             {
-                destination.Text = wrote;
+                destination.Text = shownRecipient;
             }
             value.Text = Coins(shown, "amount");
             fee.Text = Coins(shown, "fee");

@@ -144,7 +144,7 @@ internal static class PaymentSelfTest
         {
             // TryGetProperty is used because the payment object may not yet carry an id while the
             // restarted backend loads.
-            var locked=await Wait(bridge,s=>s.GetProperty("connected").GetBoolean()&&s.GetProperty("payment").TryGetProperty("id",out var p2)&&p2.GetString()==id);
+            var locked=await Wait(bridge,s=>s.GetProperty("connected").GetBoolean()&&s.GetProperty("payment").TryGetProperty("id",out var savedId)&&savedId.GetString()==id);
             if(!locked.GetProperty("walletLocked").GetBoolean())throw new Exception("Wallet must be locked after restart");
             await bridge.Send("unlockWallet",new Dictionary<string,object?>{["password"]=secret});
             checks.Add("The wallet locks on restart and still exposes the public payment status");
